@@ -8,7 +8,7 @@ namespace CacheTools
 {
 	static class Program
 	{
-		static int Main(string[] args)
+		public static int Main(string[] args)
 		{
 			if(args.Length < 2)
 			{

@@ -1,0 +1,187 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+
+
+
+namespace CacheTools.Tests
+{
+	// each test writes a cache and a script into a temporary folder and runs the start on them
+	public class ScriptTests : IDisposable
+	{
+		string dir;
+		string cacheFile;
+		string scriptFile;
+
+
+		public ScriptTests()
+		{
+			dir        = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			cacheFile  = Path.Combine(dir, "songs.cache");
+			scriptFile = Path.Combine(dir, "test.script");
+
+			Directory.CreateDirectory(dir);
+
+			Cache cache = new Cache();
+
+			cache.catalog.Add(MakeSong(1, "a", "Alpha", "Rock"));
+			cache.catalog.Add(MakeSong(2, "b", "Rain", "Pop"));
+			cache.catalog.Add(MakeSong(3, "c", "Gamma", "Rock"));
+			cache.catalog.Add(MakeSong(4, "d", "Delta", "Jazz"));
+
+			Cache.Package pak = new Cache.Package();
+			pak.filename      = "p1.dat";
+			pak.ids           = new int[] { 1 };
+			cache.allPackages = new Cache.Package[] { pak };
+
+			cache.Save(cacheFile);
+		}
+
+
+		public void Dispose()
+		{
+			Directory.Delete(dir, true);
+		}
+
+
+		static Song MakeSong(int id, string shortName, string title, string genre)
+		{
+			Song song = new Song();
+
+			song.Initialize();
+			song.songId       = id;
+			song.shortName    = shortName;
+			song.songTitle    = title;
+			song.genre        = genre;
+			song.yearReleased = 1990;
+			song.rating       = 3;
+
+			return song;
+		}
+
+
+		string Run(string script, out int code, params string[] args)
+		{
+			File.WriteAllText(scriptFile, script);
+
+			StringWriter output   = new StringWriter();
+			TextWriter   original = Console.Out;
+
+			Console.SetOut(output);
+
+			try
+			{
+				code = Program.Main(args.Length > 0 ? args : new string[] { cacheFile, scriptFile });
+			}
+			finally
+			{
+				Console.SetOut(original);
+			}
+
+			return output.ToString().Replace("\r", "");
+		}
+
+
+		string Run(string script)
+		{
+			int    code;
+			string output = Run(script, out code);
+
+			Assert.Equal(0, code);
+
+			return output;
+		}
+
+
+		Cache Saved()
+		{
+			Cache cache = new Cache();
+
+			Assert.True(cache.Load(cacheFile));
+
+			return cache;
+		}
+
+
+		[Fact]
+		public void StartRunsScriptOverEverySongAndSavesCache()
+		{
+			string output = Run("println id + \" \" + shortname\nset song to \"T\" + id\n");
+
+			Assert.Equal("1 a\n2 b\n3 c\n4 d\n", output);
+
+			Cache cache = Saved();
+
+			Assert.Equal(new[] { "T1", "T2", "T3", "T4" }, cache.catalog.songs.Select(s => s.songTitle));
+			Assert.Equal("p1.dat", cache.allPackages.Single().filename);
+			Assert.Equal(new[] { 1 }, cache.allPackages.Single().ids);
+		}
+
+
+		[Fact]
+		public void StartRefusesMissingArgumentsAndUnloadableCache()
+		{
+			int    code;
+			string output = Run("println id\n", out code, cacheFile);
+
+			Assert.NotEqual(0, code);
+			Assert.StartsWith("Usage: ", output);
+
+			output = Run("println id\n", out code, Path.Combine(dir, "none.cache"), scriptFile);
+
+			Assert.NotEqual(0, code);
+			Assert.StartsWith("ERROR! Cache.Load: could not load ", output);
+		}
+
+
+		[Fact]
+		public void InvalidScriptIsReportedAndCacheLeftUnchanged()
+		{
+			byte[] before = File.ReadAllBytes(cacheFile);
+			int    code;
+			string output = Run("println id\nset song to \"x\"\nprintln 3abc\n", out code);
+
+			Assert.Equal(2, code);
+			Assert.Equal("ERROR! Invalid token \"3abc\" on line 3\n", output);
+
+			output = Run("println id\nfrobnicate song\n", out code);
+
+			Assert.Equal(7, code);
+			Assert.Equal("ERROR! ParseBlock: unexpected token \"frobnicate\"\n", output);
+			Assert.Equal(before, File.ReadAllBytes(cacheFile));
+		}
+
+
+		[Fact]
+		public void ExportedSongLandsBesideScriptAndImportsBack()
+		{
+			string output = Run("if id eq 1 then\n export shortname + \".song\"\n set song to \"Changed\"\nend\n");
+
+			Assert.Contains("* Exporting song (Alpha) to file: " + Path.Combine(dir, "a.song"), output);
+			Assert.True(File.Exists(Path.Combine(dir, "a.song")));
+			Assert.Equal("Changed", Saved().catalog.GetSongBy(1).songTitle);
+
+			output = Run("once id eq 2 then\n import \"a.song\"\nend\n");
+
+			Assert.Contains("* Replaced in catalog: a", output);
+			Assert.Equal("Alpha", Saved().catalog.GetSongBy(1).songTitle);
+			Assert.Equal(4, Saved().catalog.Count);
+		}
+
+
+		[Fact]
+		public void UnreadableSongFileIsReportedAndOutputGoesOn()
+		{
+			File.WriteAllBytes(Path.Combine(dir, "broken.song"), new byte[] { 3, 65 });
+
+			string output = Run("once id eq 1 then\n import \"broken.song\"\nend\nprintln \"after \" + shortname\n");
+
+			Assert.Contains("* ERROR! Could not load: " + Path.Combine(dir, "broken.song"), output);
+			Assert.EndsWith("after a\nafter b\nafter c\nafter d\n", output);
+		}
+	};
+}
