@@ -329,7 +329,7 @@ namespace CacheTools
 				}
 				else if(verb.keyword == Keyword.Export)
 				{
-					string path     = Properties.Settings.Default.LastScriptDir + "\\" + exp.Evaluate();
+					string path     = Path.Combine(Properties.Settings.Default.LastScriptDir, exp.Evaluate());
 					Reporting.report("* Exporting song (" + _song.songTitle + ") to file: " + path);
 
 					BinaryWriter writer = new BinaryWriter(new FileStream(path, FileMode.Create));
@@ -338,8 +338,10 @@ namespace CacheTools
 				}
 				else if(verb.keyword == Keyword.Import)
 				{
-					string path     = Properties.Settings.Default.LastScriptDir + "\\" + exp.Evaluate();
+					string path     = Path.Combine(Properties.Settings.Default.LastScriptDir, exp.Evaluate());
 					Reporting.report("* Importing song from file: " + path);
+
+					bool wasEnabled = Reporting.isEnabled;
 
 					try
 					{
@@ -348,7 +350,6 @@ namespace CacheTools
 
 						newsong.Initialize();
 
-						bool wasEnabled    = Reporting.isEnabled;
 							 Reporting.isEnabled = false;
 						newsong.Read(reader, false, false);
 						Reporting.isEnabled = wasEnabled;
@@ -388,6 +389,7 @@ namespace CacheTools
 					}
 					catch
 					{
+						Reporting.isEnabled = wasEnabled;
 						Reporting.report("* ERROR! Could not load: " + path);
 					}
 				}
