@@ -183,5 +183,70 @@ namespace CacheTools.Tests
 			Assert.Contains("* ERROR! Could not load: " + Path.Combine(dir, "broken.song"), output);
 			Assert.EndsWith("after a\nafter b\nafter c\nafter d\n", output);
 		}
+
+
+		[Fact]
+		public void SetAndUsingEditAttributes()
+		{
+			Run("set genre to genre + \"!\"\nset rating to \"high\"\nset year to 2000 + id\nusing song replace \"a\" with id\n");
+
+			Song song = Saved().catalog.GetSongBy(2);
+
+			Assert.Equal("Pop!", song.genre);
+			Assert.Equal(3, song.rating);
+			Assert.Equal(20002, song.yearReleased);
+			Assert.Equal("R2in", song.songTitle);
+		}
+
+
+		[Fact]
+		public void BranchesPickOneTwigASong()
+		{
+			string output = Run(
+				"if genre eq \"Rock\" then\n println shortname + \" if\"\n" +
+				"elsif genre eq \"Pop\" then\n println shortname + \" elsif\"\n" +
+				"otherwise\n println shortname + \" otherwise\"\nend\n" +
+				"once genre eq \"Rock\" then\n println \"once \" + shortname\nend\n" +
+				"never id eq 1 then\n println \"never\"\nend\n");
+
+			Assert.Equal("a if\nonce a\nb elsif\nc if\nd otherwise\n", output);
+		}
+
+
+		[Fact]
+		public void ConditionsCompareAndJoin()
+		{
+			string output = Run(
+				"if id ne 1 and song contains \"l\" then\n println shortname + \" ne-and-contains\"\nend\n" +
+				"if genre within \"Jazz\" \"Pop\" or id eq 1 then\n println shortname + \" within-or-eq\"\nend\n");
+
+			Assert.Equal("a within-or-eq\nb within-or-eq\nd ne-and-contains\nd within-or-eq\n", output);
+		}
+
+
+		[Fact]
+		public void EachRunsForFirstSongOfEachValue()
+		{
+			string output = Run("each genre within \"Rock\" \"Jazz\" do\n println shortname\nend\n");
+
+			Assert.Equal("a\nd\n", output);
+		}
+
+
+		[Fact]
+		public void MacroPackageEditsPackages()
+		{
+			string output = Run(
+				"if id eq 1 then\n macro \"package p2.dat \" + id\n macro \"package p1.dat -1\"\n macro \"frob x\"\nend\n" +
+				"if id eq 3 then\n macro \"package p1.dat \" + id\nend\n");
+
+			Assert.Equal("* New package created: p2.dat 1\n* Removed song from package: p1.dat -1\n* Unknown macro: frob\n* Added song to existing package: p1.dat 3\n", output);
+
+			Cache cache = Saved();
+
+			Assert.Equal(new[] { "p1.dat", "p2.dat" }, cache.allPackages.Select(p => p.filename));
+			Assert.Equal(new[] { 3 }, cache.allPackages[0].ids);
+			Assert.Equal(new[] { 1 }, cache.allPackages[1].ids);
+		}
 	};
 }
