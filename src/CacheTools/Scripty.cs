@@ -587,20 +587,15 @@ namespace CacheTools
 					else if(clause.conjunction > 0)  // AND
 					{
 						result = result && clauseresult;
-
-						if(result == false)
-						{
-							break;
-						}
 					}
 					else  // OR
 					{
-						result = result || clauseresult;
-
 						if(result)
 						{
-							break;
+							break;  // the clauses before the OR already hold
 						}
+
+						result = clauseresult;
 					}
 				}
 
@@ -902,9 +897,9 @@ namespace CacheTools
 							// lhs
 							token = GetNextToken();
 
-							if(token.type != TokenType.Attribute)
+							if(token == null  ||  token.type != TokenType.Attribute)
 							{
-								Reporting.report("ERROR! ParseCommand: expected attribute in '" + result.verb.raw + "' command, found \"" + token.raw + "\"");
+								Reporting.report("ERROR! ParseCommand: expected attribute in '" + result.verb.raw + "' command, found \"" + (token == null ? "EOF" : token.raw) + "\"");
 								isValid = false;
 								return result;
 							}
@@ -918,9 +913,9 @@ namespace CacheTools
 							if(result.verb.keyword == Keyword.Set)
 							{
 								// 'to'
-								if(token.keyword != Keyword.To)
+								if(token == null  ||  token.keyword != Keyword.To)
 								{
-									Reporting.report("ERROR! ParseCommand: expected 'to' in 'set' command, found \"" + token.raw + "\"");
+									Reporting.report("ERROR! ParseCommand: expected 'to' in 'set' command, found \"" + (token == null ? "EOF" : token.raw) + "\"");
 									isValid = false;
 									return result;
 								}
@@ -928,9 +923,9 @@ namespace CacheTools
 							else
 							{
 								// 'replace'
-								if(token.keyword != Keyword.Replace)
+								if(token == null  ||  token.keyword != Keyword.Replace)
 								{
-									Reporting.report("ERROR! ParseCommand: expected 'replace' in 'using' command, found \"" + token.raw + "\"");
+									Reporting.report("ERROR! ParseCommand: expected 'replace' in 'using' command, found \"" + (token == null ? "EOF" : token.raw) + "\"");
 									isValid = false;
 									return result;
 								}
@@ -942,9 +937,9 @@ namespace CacheTools
 								// 'with'	
 								token = GetNextToken();
 
-								if(token.keyword != Keyword.With)
+								if(token == null  ||  token.keyword != Keyword.With)
 								{
-									Reporting.report("ERROR! ParseCommand: expected 'with' in 'using' command, found \"" + token.raw + "\"");
+									Reporting.report("ERROR! ParseCommand: expected 'with' in 'using' command, found \"" + (token == null ? "EOF" : token.raw) + "\"");
 									isValid = false;
 									return result;
 								}
@@ -1146,6 +1141,13 @@ namespace CacheTools
 
 				token = GetNextToken();	
 
+				if(token == null)
+				{
+					Reporting.report("ERROR! ParseCondition: expected comparison, found EOF");
+					isValid = false;
+					return result;
+				}
+
 				switch(token.keyword)
 				{
 					case Keyword.Eq:
@@ -1179,7 +1181,11 @@ namespace CacheTools
 				// next condition or then/do?
 				token = GetNextToken();
 
-				if(token.keyword == Keyword.And)
+				if(token == null)
+				{
+					break;  // ParseBranch reports the missing then/do
+				}
+				else if(token.keyword == Keyword.And)
 				{
 					conjunction = 1;
 				}
@@ -1410,7 +1416,7 @@ namespace CacheTools
 			{
 				token.type = TokenType.Symbol;  // a treat this as a subtract
 
-				if(char.IsDigit(line[1]))
+				if(line.Length > 1  &&  char.IsDigit(line[1]))
 				{
 					token.type = TokenType.Number;  // actually it's a negative number
 

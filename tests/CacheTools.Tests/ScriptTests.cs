@@ -152,6 +152,14 @@ namespace CacheTools.Tests
 
 			Assert.Equal(7, code);
 			Assert.Equal("ERROR! ParseBlock: unexpected token \"frobnicate\"\n", output);
+			Assert.Equal("ERROR! ParseBlock: unexpected token \"-\"\n", Run("println id -", out code));
+
+			// scripts that end inside a command or a condition
+			Assert.Equal("ERROR! ParseCommand: expected 'to' in 'set' command, found \"EOF\"\n", Run("set song", out code));
+			Assert.Equal("ERROR! ParseCommand: expected 'with' in 'using' command, found \"EOF\"\n", Run("using song replace \"a\"", out code));
+			Assert.StartsWith("ERROR! ParseCondition: expected comparison, found EOF\n", Run("if id", out code));
+			Assert.Equal("ERROR! ParseBranch: expected 'then' or 'do' after branch condition, found \"EOF\"\n", Run("if id eq 1", out code));
+			Assert.Equal(7, code);
 			Assert.Equal(before, File.ReadAllBytes(cacheFile));
 		}
 
@@ -218,9 +226,10 @@ namespace CacheTools.Tests
 		{
 			string output = Run(
 				"if id ne 1 and song contains \"l\" then\n println shortname + \" ne-and-contains\"\nend\n" +
-				"if genre within \"Jazz\" \"Pop\" or id eq 1 then\n println shortname + \" within-or-eq\"\nend\n");
+				"if genre within \"Jazz\" \"Pop\" or id eq 1 then\n println shortname + \" within-or-eq\"\nend\n" +
+				"if id eq 9 and id eq 9 or id eq 3 or id eq 2 and id eq 9 then\n println shortname + \" and-before-or\"\nend\n");
 
-			Assert.Equal("a within-or-eq\nb within-or-eq\nd ne-and-contains\nd within-or-eq\n", output);
+			Assert.Equal("a within-or-eq\nb within-or-eq\nc and-before-or\nd ne-and-contains\nd within-or-eq\n", output);
 		}
 
 
