@@ -128,7 +128,7 @@ namespace CacheTools
 
 		public class Token
 		{
-			public TokenType type = 0;
+			public TokenType type = TokenType.None;
 			public Keyword keyword = Keyword.None;
 			public string raw = null;
 
