@@ -722,7 +722,7 @@ namespace CacheTools
 		public class Selector
 		{
 			public Token       attr   = null;
-			public new List<Token> set    = null;
+			public List<Token> set    = null;
 			public bool[]      isDone = null;
 			public bool        doEval = true;
 			public int         foundCount = 0;
