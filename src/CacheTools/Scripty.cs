@@ -1004,7 +1004,7 @@ namespace CacheTools
 
 			while((token = GetNextToken()) != null)
 			{
-				if(token.type == TokenType.String  ||  token.type == TokenType.String)
+				if(token.type == TokenType.String)
 				{
 					result.Add(token);
 				}
